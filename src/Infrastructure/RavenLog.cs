@@ -13,7 +13,10 @@ namespace RavenUpdater.Infrastructure
         public RavenTraceListener(string fileName)
             : base(fileName)
         {
-            // The log file lives next to the executable and is capped at 100,000,000 bytes.
+            // The log file lives next to the executable and is capped at 100,000,000 bytes. The
+            // listener always adds .log to the file name, so raven_update_log.txt is written as
+            // raven_update_log.log.
+            BaseFileName = System.IO.Path.GetFileNameWithoutExtension(fileName);
             Location = LogFileLocation.ExecutableDirectory;
             MaxFileSize = 100000000;
         }
