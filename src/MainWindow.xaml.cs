@@ -26,6 +26,8 @@ namespace RavenUpdater
             DataContext = mainViewModel;
             ContentRendered += SetupMain;
             TaskbarIconNotification.ToolTipText = App.Title;
+            // The icon is otherwise made when the window loads, and a window started hidden never does.
+            TaskbarIconNotification.ForceCreate(false);
 
             if (!string.IsNullOrEmpty(Properties.Settings.Default.Username) &&
                 !string.IsNullOrEmpty(Properties.Settings.Default.Password))

@@ -11,6 +11,7 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Windows;
+using System.Windows.Data;
 using System.Windows.Threading;
 using Limilabs.FTP.Client;
 using Newtonsoft.Json;
@@ -41,6 +42,8 @@ namespace RavenUpdater.ViewModel
             ShowNoUpdatesAvailable = false;
 
             Packages = new ObservableCollection<Package>();
+            // LoadLocalPackages fills the list from the check's BackgroundWorker, under this lock.
+            BindingOperations.EnableCollectionSynchronization(Packages, Packages);
         }
 
         #region INotifyPropertyChanged Members
@@ -323,13 +326,16 @@ namespace RavenUpdater.ViewModel
 
             try
             {
-                packages.Clear();
+                lock (packages)
+                {
+                    packages.Clear();
 
-                foreach (var package in distinctPackages.OrderByDescending(d => d.ReleasedDate))
-                    packages.Add(package);
+                    foreach (var package in distinctPackages.OrderByDescending(d => d.ReleasedDate))
+                        packages.Add(package);
 
-                foreach (var package in installedPackages.OrderByDescending(d => d.ReleasedDate))
-                    packages.Add(package);
+                    foreach (var package in installedPackages.OrderByDescending(d => d.ReleasedDate))
+                        packages.Add(package);
+                }
             }
             catch (Exception ex)
             {
