@@ -32,7 +32,6 @@ namespace Microsoft.Shell
             bool firstInstance;
             singleInstanceMutex = new Mutex(true, channelName, out firstInstance);
 
-            var args = NativeMethods.CommandLineToArgvW(Environment.CommandLine).Skip(1).ToList();
             if (firstInstance)
             {
                 var application = (TApplication)Application.Current;
@@ -40,7 +39,7 @@ namespace Microsoft.Shell
             }
             else
             {
-                SendArguments(channelName, args);
+                SendArguments(channelName, NativeMethods.CommandLineToArgvW(Environment.CommandLine).Skip(1).ToList());
             }
             return firstInstance;
         }
