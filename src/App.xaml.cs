@@ -4,6 +4,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
@@ -95,6 +97,26 @@ namespace RavenUpdater
         public static string FtpDns
         {
             get { return "updates.example"; } 
+        }
+
+        /// <summary>
+        /// The FTP password, kept in the settings encrypted for this Windows user. A stored value that
+        /// doesn't decrypt, such as one saved in plain text, reads as null, so the login shows again.
+        /// </summary>
+        public static string Password
+        {
+            get
+            {
+                try
+                {
+                    return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(Settings.Default.Password), null, DataProtectionScope.CurrentUser));
+                }
+                catch (Exception)
+                {
+                    return null;
+                }
+            }
+            set { Settings.Default.Password = Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(value), null, DataProtectionScope.CurrentUser)); }
         }
 
         public static string Title

@@ -30,7 +30,7 @@ namespace RavenUpdater
             TaskbarIconNotification.ForceCreate(false);
 
             if (!string.IsNullOrEmpty(Properties.Settings.Default.Username) &&
-                !string.IsNullOrEmpty(Properties.Settings.Default.Password))
+                !string.IsNullOrEmpty(App.Password))
             {
                 mainViewModel.LoginComplete();
             }
@@ -133,7 +133,7 @@ namespace RavenUpdater
                     else
                     {
                         Properties.Settings.Default.Username = username;
-                        Properties.Settings.Default.Password = password;
+                        App.Password = password;
                         Properties.Settings.Default.Save();
 
                         GridLogin.Visibility = Visibility.Collapsed;
@@ -153,7 +153,7 @@ namespace RavenUpdater
         {
             Title = App.Title;
             if (string.IsNullOrEmpty(Properties.Settings.Default.Username) ||
-                string.IsNullOrEmpty(Properties.Settings.Default.Password))
+                string.IsNullOrEmpty(App.Password))
             {
                 GridLogin.Visibility = Visibility.Visible;
                 TextBoxUserName.Focus();

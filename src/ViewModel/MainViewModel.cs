@@ -109,7 +109,7 @@ namespace RavenUpdater.ViewModel
                 using (var ftp = new Ftp())
                 {
                     ftp.Connect(App.FtpDns);
-                    ftp.Login(Settings.Default.Username, Settings.Default.Password);
+                    ftp.Login(Settings.Default.Username, App.Password);
 
                     var json = File.ReadAllText(Path.Combine(App.PackagesLocation, status.Key));
                     var package = ParsePackage(json);
@@ -173,7 +173,7 @@ namespace RavenUpdater.ViewModel
             using (var ftp = new Ftp())
             {
                 ftp.Connect(App.FtpDns);
-                ftp.Login(Settings.Default.Username, Settings.Default.Password);
+                ftp.Login(Settings.Default.Username, App.Password);
                 if (ftp.FileExists(App.RavenUpdateConfigName))
                     ftp.Download(App.RavenUpdateConfigName, Path.Combine(App.PackagesLocation, App.RavenUpdateConfigName));
             }
@@ -184,7 +184,7 @@ namespace RavenUpdater.ViewModel
             using (var ftp = new Ftp())
             {
                 ftp.Connect(App.FtpDns);
-                ftp.Login(Settings.Default.Username, Settings.Default.Password);
+                ftp.Login(Settings.Default.Username, App.Password);
 
                 var statusList = PackageStatus.All();
 
@@ -227,7 +227,7 @@ namespace RavenUpdater.ViewModel
             using (var ftp = new Ftp())
             {
                 ftp.Connect(App.FtpDns);
-                ftp.Login(Settings.Default.Username, Settings.Default.Password);
+                ftp.Login(Settings.Default.Username, App.Password);
 
                 var statusList = PackageStatus.All();
                 var statusListUpdates = statusList.Count;
