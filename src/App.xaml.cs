@@ -307,8 +307,8 @@ namespace RavenUpdater
                 return;
             }
 
-            var parent = Process.GetProcessById(pid);
-            while (!parent.HasExited) System.Threading.Thread.Sleep(100);
+            var parent = Process.GetProcesses().FirstOrDefault(p => p.Id == pid);
+            while (parent != null && !parent.HasExited) System.Threading.Thread.Sleep(100);
             var versions = installedVersion.Split('.');
             var installedMajor = int.Parse(versions.ElementAtOrDefault(0) ?? "0");
             var installedMinor = int.Parse(versions.ElementAtOrDefault(1) ?? "0");
