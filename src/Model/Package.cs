@@ -212,6 +212,8 @@ namespace RavenUpdater.Model
             if (pname.Length > 0)
             {
                 RavenLog.Error("Please close wheelhouse before installing any updates.");
+                MessageBox.Show("Please close wheelhouse before installing any updates.");
+                return;
             }
 
             using (var proc = new Process())
