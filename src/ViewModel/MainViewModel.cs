@@ -417,8 +417,10 @@ namespace RavenUpdater.ViewModel
             };
             if (backgroundWorker.IsBusy) return;
 
+            Dictionary<string, string> statusBefore = null;
             backgroundWorker.DoWork += (s, eventArgs) =>
             {
+                statusBefore = PackageStatus.All();
                 SetPrimaryRootFolder();
                 LoadLocalPackages();
                 if (NetworkInterface.GetIsNetworkAvailable())
@@ -448,9 +450,9 @@ namespace RavenUpdater.ViewModel
                 ShowFindingPackages = false;
                 if (we.Error != null) RavenLog.Error(we.Error.ToString());
 
-                // check again while any package is still pending
+                // check again while any package is still pending and this check changed a status
                 var statusList = PackageStatus.All();
-                if (statusList.ContainsValue("pending"))
+                if (statusList.ContainsValue("pending") && (statusList.Count != statusBefore.Count || statusList.Except(statusBefore).Any()))
                 {
                     DoCheck();
                     return;
