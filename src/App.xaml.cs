@@ -217,6 +217,7 @@ namespace RavenUpdater
                 catch (Exception ex)
                 {
                     RavenLog.Error(ex.ToString());
+                    Shutdown();
                 }
             }
             else
