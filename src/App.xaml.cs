@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
@@ -213,6 +214,9 @@ namespace RavenUpdater
                     {
                         Current.MainWindow.Show();
                     }
+
+                    Task.Run(() => RunUpdates(installedVersion, parentPid))
+                        .ContinueWith(t => RavenLog.Error(t.Exception.ToString()), TaskContinuationOptions.OnlyOnFaulted);
                 }
                 catch (Exception ex)
                 {
