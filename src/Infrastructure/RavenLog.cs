@@ -27,7 +27,7 @@ namespace RavenUpdater.Infrastructure
             // the spelling license is matched.
             if (!message.ToLower().Contains("license"))
             {
-                base.WriteLine(message, category);
+                base.Write(message, category);
             }
         }
 
