@@ -286,16 +286,16 @@ namespace RavenUpdater
                 switch (param)
                 {
                     case "version":
-                        runningVersion = parameters[i + 1];
+                        runningVersion = parameters.ElementAtOrDefault(i + 1);
                         break;
                     case "pid":
-                        int.TryParse(parameters[i + 1], out pid);
+                        int.TryParse(parameters.ElementAtOrDefault(i + 1), out pid);
                         break;
                     default:
                         if (param.Equals("showwindow", StringComparison.OrdinalIgnoreCase))
                         {
                             bool value;
-                            if (bool.TryParse(parameters[i + 1], out value))
+                            if (bool.TryParse(parameters.ElementAtOrDefault(i + 1), out value))
                             {
                                 showWindow = value;
                             }    
