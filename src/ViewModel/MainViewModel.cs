@@ -510,6 +510,9 @@ namespace RavenUpdater.ViewModel
                         var batPath = App.SelfUpdateLocation + "\\selfupdate.bat";
                         if (File.Exists(batPath))
                             Process.Start(batPath);
+                        // selfupdate.bat ends this process and copies RavenUpdate.exe, so no second
+                        // download may write to it meanwhile.
+                        break;
                     }
                 }
 
