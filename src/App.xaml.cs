@@ -276,8 +276,7 @@ namespace RavenUpdater
             var parameters = new List<string>();
             foreach (var arg in args)
             {
-                var temp = arg.Replace("--", "").Replace("=", " ").Split(' ');
-                parameters.AddRange(temp);
+                parameters.AddRange(arg.Replace("--", "").Replace("=", " ").Split(' '));
             }
 
             for (var i = 0; i < parameters.Count; i++)

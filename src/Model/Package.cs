@@ -218,15 +218,13 @@ namespace RavenUpdater.Model
 
             using (var proc = new Process())
             {
-                // Without Switches the installer gets /auto.
-                string args = string.IsNullOrEmpty(Switches) ? "/auto" : Switches;
-                var startInfo = new ProcessStartInfo
+                proc.StartInfo = new ProcessStartInfo
                 {
                     FileName = Path.Combine(App.InstallersLocation, Url.Replace("/", "\\")),
-                    Arguments = args,
+                    // Without Switches the installer gets /auto.
+                    Arguments = string.IsNullOrEmpty(Switches) ? "/auto" : Switches,
                     UseShellExecute = false
                 };
-                proc.StartInfo = startInfo;
                 proc.Start();
                 // Blocks the calling thread until the installer exits, so MarkAsInstalled runs
                 // only after it finishes, whatever its exit code.

@@ -121,7 +121,7 @@ namespace RavenUpdater.ViewModel
 
                     if (folder != null) Directory.CreateDirectory(folder);
 
-                    var localExistingLength = (long)0;
+                    var localExistingLength = 0L;
                     if (File.Exists(localInstallerPath)) localExistingLength = new FileInfo(localInstallerPath).Length;
                     var remoteFileLength = ftp.FileExists(package.Url) ? ftp.GetFileSize(package.Url) : -1;
 
