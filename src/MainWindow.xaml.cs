@@ -98,7 +98,7 @@ namespace RavenUpdater
             {
                 var username = TextBoxUserName.Text;
                 var password = PasswordBoxPassword.Password;
-                bw.DoWork += (args, workerArgs) =>
+                bw.DoWork += (worker, doWorkArgs) =>
                 {
                     using (var ftp = new Ftp())
                     {
@@ -108,12 +108,12 @@ namespace RavenUpdater
                     }
                 };
 
-                bw.RunWorkerCompleted += (workerArgs, workerEvents) =>
+                bw.RunWorkerCompleted += (worker, completedArgs) =>
                 {
-                    if (workerEvents.Error != null)
+                    if (completedArgs.Error != null)
                     {
                         string message;
-                        var ex = workerEvents.Error as FtpException;
+                        var ex = completedArgs.Error as FtpException;
                         if (ex != null)
                         {
                             message = ex.Message;
@@ -124,7 +124,7 @@ namespace RavenUpdater
                         }
                         else
                         {
-                            message = workerEvents.Error.ToString();
+                            message = completedArgs.Error.ToString();
                         }
 
                         MessageBox.Show(this, message, "Login Error", MessageBoxButton.OK, MessageBoxImage.Error);

@@ -198,18 +198,18 @@ namespace RavenUpdater.Model
 
             // True when the package targets an edition that the App flags report as not installed;
             // for primary and beta packages exists stays false, so such a package returns early.
-            bool portTypeInstalled = (isPrimary && !App.IsPrimaryInstalled) || (isBeta && !App.IsBetaInstalled);
+            bool editionNotInstalled = (isPrimary && !App.IsPrimaryInstalled) || (isBeta && !App.IsBetaInstalled);
 
             // Returns without running anything in that case, when Status is neither click to
             // install nor installed, or when the installer file is absent under
             // App.InstallersLocation.
-            if (portTypeInstalled && !exists || ((Status != PackageStatus.ClickToInstallName && Status != PackageStatus.InstalledName) || !File.Exists(Path.Combine(App.InstallersLocation, Url))))
+            if (editionNotInstalled && !exists || ((Status != PackageStatus.ClickToInstallName && Status != PackageStatus.InstalledName) || !File.Exists(Path.Combine(App.InstallersLocation, Url))))
             {
                 return;
             }
 
-            Process[] pname = Process.GetProcessesByName("Wh2");
-            if (pname.Length > 0)
+            Process[] processes = Process.GetProcessesByName("Wh2");
+            if (processes.Length > 0)
             {
                 RavenLog.Error("Please close wheelhouse before installing any updates.");
                 MessageBox.Show("Please close wheelhouse before installing any updates.");

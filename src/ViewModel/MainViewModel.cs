@@ -230,7 +230,7 @@ namespace RavenUpdater.ViewModel
                 ftp.Login(Settings.Default.Username, App.Password);
 
                 var statusList = PackageStatus.All();
-                var statusListUpdates = statusList.Count;
+                var statusCountBefore = statusList.Count;
 
                 var itemList = ftp.GetList();
                 foreach (var ftpItem in itemList)
@@ -258,14 +258,14 @@ namespace RavenUpdater.ViewModel
                             var isRoot = false;
                             if (!isPrimaryRoot && !isBeta)
                             {
-                                var lastPackageName = localFileName.Split('_').LastOrDefault();
-                                if (!string.IsNullOrEmpty(lastPackageName))
+                                var lastPart = localFileName.Split('_').LastOrDefault();
+                                if (!string.IsNullOrEmpty(lastPart))
                                 {
-                                    var packageName = lastPackageName.Split('.').FirstOrDefault();
+                                    var letter = lastPart.Split('.').FirstOrDefault();
 
-                                    if (!string.IsNullOrEmpty(packageName))
+                                    if (!string.IsNullOrEmpty(letter))
                                     {
-                                        var rootPath = Path.Combine(Path.GetPathRoot(Environment.SystemDirectory), packageName);
+                                        var rootPath = Path.Combine(Path.GetPathRoot(Environment.SystemDirectory), letter);
                                         isRoot = Directory.Exists(rootPath);
                                     }
                                 }
@@ -282,7 +282,7 @@ namespace RavenUpdater.ViewModel
                 }
 
                 // save status
-                if (statusList.Count > statusListUpdates)
+                if (statusList.Count > statusCountBefore)
                     PackageStatus.Save(statusList);
 
                 ftp.Close();
